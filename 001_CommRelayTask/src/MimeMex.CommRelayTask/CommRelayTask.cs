@@ -3,10 +3,10 @@ using System.Net;
 using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel.Composition;
-using PRIRONOR.Common.AgentParams;
-using PRIRONOR.Common.AgentInterface.TaskComponent;
-using PRIRONOR.Framework.Configuration;
-using PRIRONOR.Framework.LogManager;
+using MT.Common.AgentParams;
+using MT.Common.AgentInterface.TaskComponent;
+using MT.Framework.Configuration;
+using MT.Framework.LogManager;
 using MimeMex.CommRelayTask.Settings;
 
 namespace MimeMex.CommRelayTask

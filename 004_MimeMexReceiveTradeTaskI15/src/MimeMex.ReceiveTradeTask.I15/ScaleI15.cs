@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Net;
-using PRIRONOR.Common.AgentParams;
+using MT.Common.AgentParams;
 using MimeMex.ReceiveTradeTask.Interface;
 using MimeMex.ReceiveTradeTask.Interface.ScaleComponent;
 using MTStdDataExchange.Entity;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
-using PRIRONOR.Framework.LogManager;
+using MT.Framework.LogManager;
 
 
 namespace MimeMex.CommRelayTask

@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PRIRONOR.Common.AgentInterface.TaskComponent;
+using MT.Common.AgentInterface.TaskComponent;
 using MTStdDataExchange;
 using System.ComponentModel.Composition;
-using PRIRONOR.Common.AgentParams;
+using MT.Common.AgentParams;
 using MimeMex.ReceiveTradeTask.Interface;
-using PRIRONOR.Framework.Configuration;
+using MT.Framework.Configuration;
 using MimeMex.ReceiveTradeTask.Settings;
 using System.IO;
 using System.Threading;

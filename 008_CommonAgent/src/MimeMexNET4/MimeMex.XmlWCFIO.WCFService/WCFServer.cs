@@ -11,8 +11,8 @@ using MTStdDataExchange.Entity;
 using MTStdDataExchange.DataOutput;
 using MTStdDataExchange.DataInput;
 using MimeMex.XmlWCFIO.Settings;
-using PRIRONOR.Common.AgentParams;
-using PRIRONOR.Framework.LogManager;
+using MT.Common.AgentParams;
+using MT.Framework.LogManager;
 
 namespace MimeMex.XmlWCFIO.WCFService
 {
@@ -166,16 +166,22 @@ namespace MimeMex.XmlWCFIO.WCFService
             this._lstTaskID = new Dictionary<String, Int32>();
         }
 
+        // Mono hands out a new callback channel for each call: the session identifies the client.
+        private static Int32 ClientID(object channel)
+        {
+            return ((IContextChannel)channel).SessionId.GetHashCode();
+        }
+
         void Channel_Faulted(object sender, EventArgs e)
         {
-            MTLogger.WriteLog("Connection Faulted = " + sender.GetHashCode(), LogLevel.Debug);
-            this._lstClient.Remove(sender.GetHashCode());
+            MTLogger.WriteLog("Connection Faulted = " + ClientID(sender), LogLevel.Debug);
+            this._lstClient.Remove(ClientID(sender));
         }
 
         void Channel_Closed(object sender, EventArgs e)
         {
-            MTLogger.WriteLog("Connection Closed = " + sender.GetHashCode(), LogLevel.Debug);
-            this._lstClient.Remove(sender.GetHashCode());
+            MTLogger.WriteLog("Connection Closed = " + ClientID(sender), LogLevel.Debug);
+            this._lstClient.Remove(ClientID(sender));
         }
 
         private InputParams GetInputParams(String strInput)
@@ -252,7 +258,7 @@ namespace MimeMex.XmlWCFIO.WCFService
 
                 if (!System.IO.File.Exists(input))
                 {
-                    this._lstTaskID.Add(taskID, callback.GetHashCode());
+                    this._lstTaskID.Add(taskID, ClientID(callback));
                     CommonAgentTaskParams outdata = new CommonAgentTaskParams
                     {
                         TaskID = taskID,
@@ -268,7 +274,7 @@ namespace MimeMex.XmlWCFIO.WCFService
 
                 if (tasks.Items.Length == 0)
                 {
-                    this._lstTaskID.Add(taskID, callback.GetHashCode());
+                    this._lstTaskID.Add(taskID, ClientID(callback));
                     CommonAgentTaskParams outdata = new CommonAgentTaskParams
                     {
                         TaskID = taskID,
@@ -292,7 +298,7 @@ namespace MimeMex.XmlWCFIO.WCFService
                 };
 
                 if (this.OnExecute != null) this.OnExecute(data);
-                if (!this._lstTaskID.ContainsKey(data.TaskID)) this._lstTaskID.Add(data.TaskID, callback.GetHashCode());
+                if (!this._lstTaskID.ContainsKey(data.TaskID)) this._lstTaskID.Add(data.TaskID, ClientID(callback));
             }
             catch (Exception ex)
             {
@@ -316,7 +322,7 @@ namespace MimeMex.XmlWCFIO.WCFService
 
                 if (inputData == null || inputData.Tasks == null || inputData.Scales == null)
                 {
-                    if (!this._lstTaskID.ContainsKey(taskID)) this._lstTaskID.Add(taskID, callback.GetHashCode());
+                    if (!this._lstTaskID.ContainsKey(taskID)) this._lstTaskID.Add(taskID, ClientID(callback));
                     CommonAgentTaskParams outcompletedata = new CommonAgentTaskParams
                     {
                         ErrorCode = ErrorCodeEnum.InputDataInvalidOrEmpty,
@@ -382,7 +388,7 @@ namespace MimeMex.XmlWCFIO.WCFService
                 }
                 catch (Exception ex)
                 {
-                    if (!this._lstTaskID.ContainsKey(taskID)) this._lstTaskID.Add(taskID, callback.GetHashCode());
+                    if (!this._lstTaskID.ContainsKey(taskID)) this._lstTaskID.Add(taskID, ClientID(callback));
                     CommonAgentTaskParams outcompletedata = new CommonAgentTaskParams
                     {
                         TaskID = taskID,
@@ -414,7 +420,7 @@ namespace MimeMex.XmlWCFIO.WCFService
                 };
 
                 if (this.OnExecute != null) this.OnExecute(data);
-                if (!this._lstTaskID.ContainsKey(data.TaskID)) this._lstTaskID.Add(data.TaskID, callback.GetHashCode());
+                if (!this._lstTaskID.ContainsKey(data.TaskID)) this._lstTaskID.Add(data.TaskID, ClientID(callback));
             }
             catch (Exception ex)
             {
@@ -443,8 +449,8 @@ namespace MimeMex.XmlWCFIO.WCFService
                 OperationContext.Current.Channel.Faulted += new EventHandler(Channel_Faulted);
                 WCFIOCallback cli = new WCFIOCallback(callback);
 
-                if (!_lstClient.ContainsKey(callback.GetHashCode())) _lstClient.Add(callback.GetHashCode(), cli);
-                MTLogger.WriteLog("Connection Connected = " + callback.GetHashCode(), LogLevel.Debug);
+                if (!_lstClient.ContainsKey(ClientID(callback))) _lstClient.Add(ClientID(callback), cli);
+                MTLogger.WriteLog("Connection Connected = " + ClientID(callback), LogLevel.Debug);
             }
             catch (Exception ex)
             {
@@ -465,7 +471,7 @@ namespace MimeMex.XmlWCFIO.WCFService
                 this._waitHandle.Reset();
 
                 IXmlWCFIOCallback callback = OperationContext.Current.GetCallbackChannel<IXmlWCFIOCallback>();
-                MTLogger.WriteLog("Connection GetTasks = " + callback.GetHashCode(), LogLevel.Debug);
+                MTLogger.WriteLog("Connection GetTasks = " + ClientID(callback), LogLevel.Debug);
 
                 if (this.OnGetTasks != null)
                     reinfo = this.OnGetTasks();
@@ -494,7 +500,7 @@ namespace MimeMex.XmlWCFIO.WCFService
 
                 IXmlWCFIOCallback callback = OperationContext.Current.GetCallbackChannel<IXmlWCFIOCallback>();
 
-                MTLogger.WriteLog("Connection Terminate = " + callback.GetHashCode(), LogLevel.Debug);
+                MTLogger.WriteLog("Connection Terminate = " + ClientID(callback), LogLevel.Debug);
                 if (this.OnTerminate != null)
                     this.OnTerminate(taskID);
 

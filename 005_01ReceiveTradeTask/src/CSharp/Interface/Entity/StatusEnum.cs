@@ -14,6 +14,16 @@ namespace MimeMex.ReceiveTradeTask.Interface
         /// <summary>
         /// 正在导出交易。
         /// </summary>
-        OutputData = 1
+        OutputData = 1,
+
+        /// <summary>
+        /// 正在初始化。
+        /// </summary>
+        Initialize = 2,
+
+        /// <summary>
+        /// 正在传输数据。
+        /// </summary>
+        Transmitting = 3
     }
 }

@@ -3,7 +3,7 @@ using System.Net;
 using System.Text;
 using System.Net.Sockets;
 using System.Collections.Generic;
-using PRIRONOR.Common.AgentParams;
+using MT.Common.AgentParams;
 using System.ComponentModel.Composition;
 using MimeMex.ReceiveTradeTask.Interface;
 using MimeMex.ReceiveTradeTask.Interface.ScaleComponent;

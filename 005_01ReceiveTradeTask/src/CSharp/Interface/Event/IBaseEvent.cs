@@ -1,0 +1,9 @@
+namespace MimeMex.ReceiveTradeTask.Interface
+{
+    /// <summary>
+    /// An event kept by the EventAggregator.
+    /// </summary>
+    public interface IBaseEvent
+    {
+    }
+}
