@@ -1,5 +1,7 @@
 using System;
-using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using System.IO;
 using System.ServiceModel;
 using MimeMex.XmlWCFIO.Core;
@@ -34,7 +36,8 @@ namespace CommonAgent.Tests
             File.WriteAllText(Path.Combine(dir, "CommRelayTask.xml"), "<GeneralSettings><Used>true</Used><UDPPort>" + RelayUdpPort
                 + "</UDPPort><TCPPort>" + RelayTcpPort + "</TCPPort><TCPMaxConn>20</TCPMaxConn></GeneralSettings>");
             File.WriteAllText(Path.Combine(dir, "ReceiveTradeTask.xml"), "<Settings><GeneralSettings><Used>true</Used><UDPPort>" + TradeUdpPort
-                + "</UDPPort></GeneralSettings></Settings>");
+                + "</UDPPort></GeneralSettings><SQLiteSettings><Used>true</Used><DatabaseFile>" + Path.Combine(dir, "Trade.db")
+                + "</DatabaseFile></SQLiteSettings></Settings>");
             File.WriteAllText(Path.Combine(dir, "XmlWCFIO.xml"), "<GeneralSettings><Used>true</Used></GeneralSettings>");
             return dir;
         }
@@ -66,35 +69,56 @@ namespace CommonAgent.Tests
         {
             var factory = new DuplexChannelFactory<IXmlWCFIOServer>(new InstanceContext(callback), new NetTcpBinding(SecurityMode.None),
                 new EndpointAddress("net.tcp://localhost:3813/XmlWCFIO"));
-            var server = factory.CreateChannel();
+            // Under Mono, creating the channel leaves an ambient TransactionScope on the thread: not on the test's.
+            IXmlWCFIOServer server = null;
+            var thread = new Thread(() => server = factory.CreateChannel());
+            thread.Start();
+            thread.Join();
             server.Connect();
             return server;
         }
     }
 
-    /// <summary>Records each callback as "Kind" with its params.</summary>
+    /// <summary>Records each callback by kind; callbacks may arrive in any order.</summary>
     [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
     public class Callback : AbstractXmlWCFIOCallback
     {
-        public readonly BlockingCollection<Tuple<string, CommonAgentTaskParams>> Events = new BlockingCollection<Tuple<string, CommonAgentTaskParams>>();
+        private readonly List<Tuple<string, CommonAgentTaskParams>> _events = new List<Tuple<string, CommonAgentTaskParams>>();
 
-        public override void StartTask(CommonAgentTaskParams e) { this.Events.Add(Tuple.Create("Start", e)); }
+        public override void StartTask(CommonAgentTaskParams e) { this.Add("Start", e); }
 
-        public override void ExecutingTask(CommonAgentTaskParams e) { this.Events.Add(Tuple.Create("Executing", e)); }
+        public override void ExecutingTask(CommonAgentTaskParams e) { this.Add("Executing", e); }
 
-        public override void CompleteTask(CommonAgentTaskParams e) { this.Events.Add(Tuple.Create("Complete", e)); }
+        public override void CompleteTask(CommonAgentTaskParams e) { this.Add("Complete", e); }
 
-        public override void ErrorTask(CommonAgentTaskParams e) { this.Events.Add(Tuple.Create("Error", e)); }
+        public override void ErrorTask(CommonAgentTaskParams e) { this.Add("Error", e); }
 
-        /// <summary>The next event of that kind, skipping others; fails after 20 s.</summary>
+        private void Add(string kind, CommonAgentTaskParams e)
+        {
+            lock (this._events)
+            {
+                this._events.Add(Tuple.Create(kind, e));
+                Monitor.PulseAll(this._events);
+            }
+        }
+
+        /// <summary>Takes the first event of that kind; fails after 20 s.</summary>
         public CommonAgentTaskParams Next(string kind)
         {
-            Tuple<string, CommonAgentTaskParams> item;
-            while (this.Events.TryTake(out item, 20000))
+            lock (this._events)
             {
-                if (item.Item1 == kind) return item.Item2;
+                var until = DateTime.Now.AddSeconds(20);
+                while (true)
+                {
+                    var item = this._events.FirstOrDefault(o => o.Item1 == kind);
+                    if (item != null)
+                    {
+                        this._events.Remove(item);
+                        return item.Item2;
+                    }
+                    if (DateTime.Now > until || !Monitor.Wait(this._events, until - DateTime.Now)) throw new TimeoutException("no " + kind + " callback");
+                }
             }
-            throw new TimeoutException("no " + kind + " callback");
         }
     }
 }

@@ -561,6 +561,8 @@ namespace MimeMex.ReceiveTradeTask.I15
                     dt.Add(dNoCash);
                     #endregion
                 }
+                dt.ForEach(o => o.FlowNo = ReceiveTradeCommon.GenerateSequenceNumber(o.ScaleNo, o.TradeTime, o.TicketNo, o.SubNo, o.SeqNo, o.Payment));
+                data.NoCashDetails = dt.ToArray();
 
                 return true;
             }

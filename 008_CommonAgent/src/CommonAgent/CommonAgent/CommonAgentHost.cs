@@ -78,15 +78,11 @@ namespace CommonAgent
         {
             foreach (var component in this._names.Keys.Cast<IComponent>())
             {
-                try
+                this.OnOwnThread(component, "start", () =>
                 {
                     component.Init(Path.Combine(this._settingsDir, this._names[component].Replace(" ", "") + ".xml"));
                     component.Start();
-                }
-                catch (Exception ex)
-                {
-                    this.Write(component, "start failed: " + ex.Message);
-                }
+                });
             }
         }
 
@@ -94,15 +90,29 @@ namespace CommonAgent
         {
             foreach (var component in this._names.Keys.Cast<IComponent>())
             {
+                this.OnOwnThread(component, "stop", component.Stop);
+            }
+        }
+
+        /// <summary>
+        /// Runs a component's start or stop on a thread of its own and waits for it: under Mono, opening and closing
+        /// a WCF ServiceHost leaves an ambient TransactionScope on the calling thread, which would catch later database work.
+        /// </summary>
+        private void OnOwnThread(IComponent component, string what, Action action)
+        {
+            var thread = new Thread(() =>
+            {
                 try
                 {
-                    component.Stop();
+                    action();
                 }
                 catch (Exception ex)
                 {
-                    this.Write(component, "stop failed: " + ex.Message);
+                    this.Write(component, what + " failed: " + ex.Message);
                 }
-            }
+            });
+            thread.Start();
+            thread.Join();
         }
 
         private void Join(IComponent component, IDictionary<string, object> metadata)
