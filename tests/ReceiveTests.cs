@@ -1,11 +1,15 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using MimeMex.ReceiveTradeTask.SQLite;
 using MT.Common.AgentParams;
+using MTStdDataExchange;
+using MTStdDataExchange.DataInput;
+using MTStdDataExchange.DataOutput;
 using MTStdDataExchange.Entity;
 using ScaleSim;
 using Xunit;
@@ -114,6 +118,35 @@ namespace CommonAgent.Tests
             Assert.Null(result.Item1);
             Assert.Equal(ErrorCodeEnum.UdpCRCError, result.Item2.ErrorCode);
             Assert.DoesNotContain(this._receive.Stored("RL00-1"), o => o.FlowNo == 303);
+        }
+    
+        [Fact]
+        public void ReadTaskWritesOutTheSavedTradesAndDeleteTaskRemovesThem()
+        {
+            Assert.NotNull(this._receive.Send(TradeFrame.Build("i15-new-flow", 2, 404)).Item1);
+            var completed = new List<CommonAgentTaskParams>();
+            this._receive.Task.OnTaskComplete += (s, e) => completed.Add(e);
+
+            var read = Path.Combine(TestAgent.NewDir(), "Out", "Task.xml");
+            this._receive.Task.Execute(new CommonAgentIOParams { TaskID = "R1", TaskType = 1, OutputFilePath = read,
+                InputFilePath = TestAgent.WriteTask(TestAgent.NewDir(), "R1", "I15-2", TestAgent.ReadCommand()) });
+
+            var outDir = Path.GetDirectoryName(read);
+            var result = MTCommonDataInput.ResultInput(Path.Combine(outDir, "Scales_result.xml")).Items.Single().Result.Single();
+            var trades = MTStdDataInput.DataInput<MT_CMD_A046>(Path.Combine(outDir, result.MTDataGuid + ".xml")).Items;
+            Assert.Contains(trades, o => o.FlowNo == 404);
+            Assert.Equal(trades.Length, result.Total);
+            Assert.Equal(trades.Length, result.Succeed);
+            Assert.Equal("R1", MTCommonDataInput.TaskInput(read).Items.Single().TaskID);
+
+            var deleteDir = TestAgent.NewDir();
+            var delete = new MTStdCommand { CommandID = "C2", CommandText = "MT_CMD_A046", Control = ControlTypeEnum.Add, MTDataGuid = "trades" };
+            MTStdDataOutput.DataOutput(Path.Combine(deleteDir, "trades.xml"), new MT_CMD_Data<MT_CMD_A046> { Items = trades });
+            this._receive.Task.Execute(new CommonAgentIOParams { TaskID = "D1", TaskType = 1, OutputFilePath = Path.Combine(deleteDir, "Out", "Task.xml"),
+                InputFilePath = TestAgent.WriteTask(deleteDir, "D1", "I15-2", delete) });
+
+            Assert.Equal(new[] { "R1", "D1" }, completed.Select(o => o.TaskID));
+            Assert.Empty(this._receive.Stored("I15-2"));
         }
     }
 }
