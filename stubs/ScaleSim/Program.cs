@@ -69,15 +69,7 @@ ScaleSim client <host> <relayTcpPort> <scaleNo> [text]
         {
             using (var udp = new UdpClient(host, relayPort))
             {
-                var register = new byte[45];
-                BitConverter.GetBytes((ushort)888).CopyTo(register, 8);
-                BitConverter.GetBytes((ushort)scaleNo).CopyTo(register, 15);
-                BitConverter.GetBytes((ushort)scaleType).CopyTo(register, 17);
-                BitConverter.GetBytes((ushort)((IPEndPoint)udp.Client.LocalEndPoint).Port).CopyTo(register, 19);
-                new byte[] { 0x00, 0x11, 0x22, 0x33, 0x44, (byte)scaleNo }.CopyTo(register, 21);
-                BitConverter.GetBytes(1).CopyTo(register, 27);
-                register[31] = 1;                                     // network type: UDP
-                Encoding.ASCII.GetBytes("SELLER" + scaleNo).CopyTo(register, 32);
+                var register = Registration.Long(scaleNo, scaleType, ((IPEndPoint)udp.Client.LocalEndPoint).Port);
                 udp.Send(register, register.Length);
                 Console.WriteLine("UDP scale {0} registered from {1}; answering frames", scaleNo, udp.Client.LocalEndPoint);
                 while (true)
@@ -96,10 +88,7 @@ ScaleSim client <host> <relayTcpPort> <scaleNo> [text]
             listener.Start();
             using (var udp = new UdpClient(new IPEndPoint(IPAddress.Any, tcpPort)))
             {
-                var register = new byte[10];
-                BitConverter.GetBytes((short)scaleNo).CopyTo(register, 2);
-                BitConverter.GetBytes((short)tcpPort).CopyTo(register, 4);
-                BitConverter.GetBytes((short)1).CopyTo(register, 6);
+                var register = Registration.Short(scaleNo, tcpPort);
                 udp.Send(register, register.Length, host, relayPort);
             }
             Console.WriteLine("TCP scale {0} registered; answering frames on TCP port {1}", scaleNo, tcpPort);
@@ -134,7 +123,7 @@ ScaleSim client <host> <relayTcpPort> <scaleNo> [text]
                 var socket = client.Client;
                 socket.ReceiveTimeout = 5000;
                 var buffer = new byte[2048];
-                socket.Send(new byte[] { 1, (byte)scaleNo, (byte)(scaleNo >> 8), 0, 0 });
+                socket.Send(Registration.Select(scaleNo));
                 var length = socket.Receive(buffer);
                 if (length != 1 || buffer[0] != 6)
                 {
@@ -153,6 +142,43 @@ ScaleSim client <host> <relayTcpPort> <scaleNo> [text]
         private static string Hex(byte[] data, int length)
         {
             return BitConverter.ToString(data, 0, length).Replace("-", " ");
+        }
+    }
+
+    /// <summary>
+    /// What scales and back-office programs send to the relay.
+    /// </summary>
+    public static class Registration
+    {
+        /// <summary>Long form: 888 at 8, scale number, type, mapping port, MAC (ends in the scale number), system ID, UDP, seller ID.</summary>
+        public static byte[] Long(int scaleNo, int scaleType, int mappingPort)
+        {
+            var register = new byte[45];
+            BitConverter.GetBytes((ushort)888).CopyTo(register, 8);
+            BitConverter.GetBytes((ushort)scaleNo).CopyTo(register, 15);
+            BitConverter.GetBytes((ushort)scaleType).CopyTo(register, 17);
+            BitConverter.GetBytes((ushort)mappingPort).CopyTo(register, 19);
+            new byte[] { 0x00, 0x11, 0x22, 0x33, 0x44, (byte)scaleNo }.CopyTo(register, 21);
+            BitConverter.GetBytes(1).CopyTo(register, 27);
+            register[31] = 1;
+            Encoding.ASCII.GetBytes("SELLER" + scaleNo).CopyTo(register, 32);
+            return register;
+        }
+
+        /// <summary>Short form (10 bytes): a TCP scale, listening on the port it sends from.</summary>
+        public static byte[] Short(int scaleNo, int mappingPort)
+        {
+            var register = new byte[10];
+            BitConverter.GetBytes((short)scaleNo).CopyTo(register, 2);
+            BitConverter.GetBytes((short)mappingPort).CopyTo(register, 4);
+            BitConverter.GetBytes((short)1).CopyTo(register, 6);
+            return register;
+        }
+
+        /// <summary>A back-office program's selection of a scale (first byte not 2).</summary>
+        public static byte[] Select(int scaleNo)
+        {
+            return new byte[] { 1, (byte)scaleNo, (byte)(scaleNo >> 8), 0, 0 };
         }
     }
 }

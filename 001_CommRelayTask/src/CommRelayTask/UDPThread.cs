@@ -240,37 +240,45 @@ namespace MimeMex.CommRelayTask
 
                 if (Running)
                 {
-                    try
+                    ClearOldScales();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Drops the scales not heard from in the last 5 minutes.
+        /// </summary>
+        internal void ClearOldScales()
+        {
+            try
+            {
+                this._waitHandle.WaitOne();
+                this._waitHandle.Reset();
+
+                MTLogger.WriteLog("Comm Relay Task Clear Scale List", LogLevel.INFO);
+
+                Dictionary<int, MT_CMD_A050> cacheScaleList = new Dictionary<int, MT_CMD_A050>();
+                foreach (int scaleNo in ScaleList.Keys)
+                {
+                    if (ScaleList[scaleNo].LastTime > DateTime.Now.AddMinutes(-5))
                     {
-                        this._waitHandle.WaitOne();
-                        this._waitHandle.Reset();
-
-                        MTLogger.WriteLog("Comm Relay Task Clear Scale List", LogLevel.INFO);
-
-                        Dictionary<int, MT_CMD_A050> cacheScaleList = new Dictionary<int, MT_CMD_A050>();
-                        foreach (int scaleNo in ScaleList.Keys)
-                        {
-                            if (ScaleList[scaleNo].LastTime > DateTime.Now.AddMinutes(-5))
-                            {
-                                cacheScaleList.Add(scaleNo, ScaleList[scaleNo]);
-                            }
-                        }
-
-                        ScaleList.Clear();
-
-                        ScaleList = cacheScaleList;
-
-                        RaiseRegisterScaleEvent(null);
-                    }
-                    catch (Exception ex)
-                    {
-                        MTLogger.WriteLog(ex.Message, ex, LogLevel.ERROR);
-                    }
-                    finally
-                    {
-                        this._waitHandle.Set();
+                        cacheScaleList.Add(scaleNo, ScaleList[scaleNo]);
                     }
                 }
+
+                ScaleList.Clear();
+
+                ScaleList = cacheScaleList;
+
+                RaiseRegisterScaleEvent(null);
+            }
+            catch (Exception ex)
+            {
+                MTLogger.WriteLog(ex.Message, ex, LogLevel.ERROR);
+            }
+            finally
+            {
+                this._waitHandle.Set();
             }
         }
 
