@@ -48,7 +48,7 @@ namespace CommonAgent.Tests
         }
 
         /// <summary>A task file, its scale list and one command file per given command (null: no command file).</summary>
-        public static string WriteTask(string dir, string taskID, string deviceID, MTStdCommand command)
+        public static string WriteTask(string dir, string taskID, string deviceID, MTStdCommand command, int taskType = 1)
         {
             MTCommonDataOutput.ScaleInfoOutput(Path.Combine(dir, "Scales.xml"), new MT_SCALE_ALL { Items = new[] { new MTStdScaleInfo { DeviceID = deviceID } } });
             if (command != null)
@@ -56,7 +56,7 @@ namespace CommonAgent.Tests
                 MTCommonDataOutput.CommandDataOutput(Path.Combine(dir, deviceID + ".xml"), new MT_CMD_ALL { Items = new[] { command } });
             }
             var file = Path.Combine(dir, "Task.xml");
-            MTCommonDataOutput.TaskOutput(file, new MT_TASK_ALL { Items = new[] { new MTStdTask { TaskID = taskID, TaskType = 1, DataFile = "Scales" } } });
+            MTCommonDataOutput.TaskOutput(file, new MT_TASK_ALL { Items = new[] { new MTStdTask { TaskID = taskID, TaskType = taskType, DataFile = "Scales" } } });
             return file;
         }
 
@@ -67,7 +67,7 @@ namespace CommonAgent.Tests
 
         public static IXmlWCFIOServer Connect(Callback callback)
         {
-            var factory = new DuplexChannelFactory<IXmlWCFIOServer>(new InstanceContext(callback), new NetTcpBinding(SecurityMode.None),
+            var factory = new DuplexChannelFactory<IXmlWCFIOServer>(new InstanceContext(callback), new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = 1 << 24 },
                 new EndpointAddress("net.tcp://localhost:3813/XmlWCFIO"));
             // Under Mono, creating the channel leaves an ambient TransactionScope on the thread: not on the test's.
             IXmlWCFIOServer server = null;

@@ -1,5 +1,6 @@
 // Stand-in for the maker's MTStdDataExchange.Entity: the standard entities the agent reads and writes.
 using System;
+using System.Linq;
 using System.Xml.Serialization;
 
 namespace MTStdDataExchange
@@ -38,8 +39,17 @@ namespace MTStdDataExchange.Entity
     [XmlRoot("MT_CMD_DATA")]
     public class MT_CMD_Data<T>
     {
+        private T[] _items;
+
+        /// <summary>
+        /// Always a T[], also when handed an array of a subtype (Mono's DataContractSerializer casts to the exact array type).
+        /// </summary>
         [XmlElement("MTDATA")]
-        public T[] Items { get; set; }
+        public T[] Items
+        {
+            get { return this._items; }
+            set { this._items = value == null ? null : value.ToArray(); }
+        }
     }
 
     /// <summary>One trade of a scale: flow records, payments and the subtotal.</summary>

@@ -13,27 +13,27 @@ namespace MimeMex.XmlWCFIO.Core
         /// <summary>
         /// Старт задания
         /// </summary>
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void StartTask(CommonAgentTaskParams e);
         /// <summary>
         /// Успешное выполнение
         /// </summary>
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void CompleteTask(CommonAgentTaskParams e);
         /// <summary>
         /// Ошибочное выполнение
         /// </summary>
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void ErrorTask(CommonAgentTaskParams e);
         /// <summary>
         /// Промежуточный статус
         /// </summary>
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void ExecutingTask(CommonAgentTaskParams e);
         ///<summary>
         ///Ожидание выполнения
         ///</summary>
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void TaskWaiting(CommonAgentIOParams e);
     }
 

@@ -130,22 +130,21 @@ namespace CommonAgent
         /// </summary>
         private void IOStartTask(object sender, CommonAgentIOParams e)
         {
-            var task = this.TaskComponents.FirstOrDefault(o => o.Metadata["ModuleType"].ToString() == e.TaskType.ToString());
-            if (task == null)
-            {
-                this.Raise(this.ErrorTask, new CommonAgentTaskParams
-                {
-                    TaskID = e.TaskID,
-                    TaskType = e.TaskType,
-                    TaskStatus = TaskStatusEnum.Error,
-                    ErrorCode = ErrorCodeEnum.OperationError,
-                    ErrorMessage = "No task component of TaskType " + e.TaskType
-                });
-                return;
-            }
-
             new Thread(() =>
             {
+                var task = this.TaskComponents.FirstOrDefault(o => o.Metadata["ModuleType"].ToString() == e.TaskType.ToString());
+                if (task == null)
+                {
+                    this.Raise(this.ErrorTask, new CommonAgentTaskParams
+                    {
+                        TaskID = e.TaskID,
+                        TaskType = e.TaskType,
+                        TaskStatus = TaskStatusEnum.Error,
+                        ErrorCode = ErrorCodeEnum.OperationError,
+                        ErrorMessage = "No task component of TaskType " + e.TaskType
+                    });
+                    return;
+                }
                 if (!Monitor.TryEnter(task.Value))
                 {
                     e.TaskStatus = TaskStatusEnum.Waiting;

@@ -29,8 +29,8 @@ namespace MT.Common.AgentParams
     /// </summary>
     public enum TaskStatusEnum
     {
-        Waiting,
         Starting,
+        Waiting,
         Executing,
         Outputing,
         Completed,

@@ -60,7 +60,29 @@ namespace MimeMex.XmlWCFIO.WCFService
         #region WCF事件
         void _WCFServer_OnTerminate(string taskID)
         {
-            
+            try
+            {
+                this._waitHandle.WaitOne();
+                this._waitHandle.Reset();
+
+                //未指定任务时终止第一个任务
+                if (taskID == null)
+                {
+                    taskID = this._CurrentTasks.Keys.FirstOrDefault();
+                }
+
+                if (taskID != null)
+                {
+                    this._CurrentTasks.Remove(taskID);
+                }
+            }
+            catch (Exception)
+            {
+            }
+            finally
+            {
+                this._waitHandle.Set();
+            }
         }
 
         List<CommonAgentIOParams> _WCFServer_OnGetTasks()
