@@ -58,9 +58,9 @@ namespace MimeMex.CommRelayTask
         /// </summary>
         public void Start()
         {
+            this.Running = true;
             this._workThread = new Thread(new ThreadStart(this.TCPLoop));
             this._workThread.Start();
-            this.Running = true;
         }
         /// <summary>
         /// 终止监听
