@@ -4,11 +4,11 @@ using System.ComponentModel.Composition;
 using System.IO;
 using System.Linq;
 using Mono.Data.Sqlite;
+using Newtonsoft.Json;
 using MT.Common.AgentParams;
 using MT.Framework.Configuration;
 using MimeMex.ReceiveTradeTask.Interface;
 using MimeMex.ReceiveTradeTask.Interface.DBComponent;
-using MTStdDataExchange.DataInput;
 using MTStdDataExchange.DataOutput;
 using MTStdDataExchange.Entity;
 
@@ -59,13 +59,14 @@ namespace MimeMex.ReceiveTradeTask.SQLite
             exception = null;
             try
             {
-                string xml = "";
-                MTStdDataOutput.DataOutputTo(new MT_CMD_Data<MT_CMD_A046> { Items = new[] { data } }, ref xml);
+                // JSON keeps every character of a trade; the output task's XML check counts the trades XML can't carry.
+                string json = "";
+                MTStdDataOutputJson.DataOutputTo(data, ref json);
                 this.Execute("INSERT OR REPLACE INTO Trade (ScaleID, DeviceID, FlowNo, TicketNo, ReceiveTime, Data) VALUES (@scale, @device, @flow, @ticket, @time, @data)",
                     new Dictionary<string, object>
                     {
                         { "@scale", scale.ScaleID }, { "@device", scale.DeviceID }, { "@flow", FlowNo(data) },
-                        { "@ticket", data.TicketNo }, { "@time", DateTime.Now.ToString("s") }, { "@data", xml }
+                        { "@ticket", data.TicketNo }, { "@time", DateTime.Now.ToString("s") }, { "@data", json }
                     });
                 return true;
             }
@@ -103,7 +104,7 @@ namespace MimeMex.ReceiveTradeTask.SQLite
                             {
                                 while (reader.Read())
                                 {
-                                    list.AddRange(MTStdDataInput.DataInputFrom<MT_CMD_A046>(reader.GetString(0)).Items);
+                                    list.Add(JsonConvert.DeserializeObject<MT_CMD_A046>(reader.GetString(0)));
                                 }
                             }
                         }

@@ -1,4 +1,4 @@
--- One received trade (MT_CMD_A046, as XML) per row, identified by scale and flow number.
+-- One received trade (MT_CMD_A046, as JSON) per row, identified by scale and flow number.
 CREATE TABLE IF NOT EXISTS Trade (
     ScaleID     INTEGER NOT NULL,
     DeviceID    TEXT,
