@@ -32,8 +32,9 @@ namespace WCFClient
             if (e.TaskResult == null || e.TaskResult.Data == null) return;
             foreach (var command in e.TaskResult.Data)
             {
-                Console.WriteLine("  data of command {0}: {1} trade(s)", command.Key, command.Value.Items.Length);
-                foreach (var trade in command.Value.Items.OfType<MT_CMD_A046>())
+                var items = command.Value.Items ?? new IMTStdData[0];
+                Console.WriteLine("  data of command {0}: {1} trade(s)", command.Key, items.Length);
+                foreach (var trade in items.OfType<MT_CMD_A046>())
                 {
                     Console.WriteLine("    scale {0} ticket {1} flow {2}", trade.ScaleNo, trade.TicketNo, trade.FlowNo);
                 }
