@@ -19,7 +19,7 @@ namespace MT.Framework.Configuration
             if (node == null) throw new InvalidDataException(name + " not found in " + file);
             using (var reader = node.CreateReader())
             {
-                return (T)new XmlSerializer(typeof(T), new XmlRootAttribute(name)).Deserialize(reader);
+                return (T)new XmlSerializer(typeof(T)).Deserialize(reader);
             }
         }
     }
