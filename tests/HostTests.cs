@@ -16,6 +16,7 @@ namespace CommonAgent.Tests
             host.Start();
             try
             {
+                TestAgent.WaitUntilBound(TestAgent.RelayUdpPort, TestAgent.RelayTcpPort, TestAgent.TradeUdpPort);
                 Assert.Contains("[Comm Relay Task] started", output.ToString());
                 Assert.Contains("[Receive Trade Task] started", output.ToString());
                 Assert.Contains("[Xml WCF IO] started", output.ToString());

@@ -28,6 +28,7 @@ namespace CommonAgent.Tests
             this.Task.OnInfo += (s, e) => this.Infos.Add(e);
             this.Task.Init(this.SettingsFile);
             this.Task.Start();
+            TestAgent.WaitUntilBound(TestAgent.TradeUdpPort);
         }
 
         /// <summary>Sends the frame from a new UDP port; returns the acknowledgement (null: none) and the info it raised.</summary>

@@ -25,6 +25,7 @@ namespace CommonAgent.Tests
             this.Relay.OnInfo += (s, e) => this.Infos.Add(e);
             this.Relay.Init(Path.Combine(TestAgent.WriteSettings(), "CommRelayTask.xml"));
             this.Relay.Start();
+            TestAgent.WaitUntilBound(TestAgent.RelayUdpPort, TestAgent.RelayTcpPort);
         }
 
         /// <summary>Sends the registration from the scale's socket; returns the info it raised.</summary>
@@ -153,6 +154,7 @@ namespace CommonAgent.Tests
         {
             var udpThread = new UDPThread(new IPEndPoint(IPAddress.Loopback, 3821), new IPEndPoint(IPAddress.Loopback, 3822));
             udpThread.Start();
+            TestAgent.WaitUntilBound(3822);
             try
             {
                 using (var scale = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.IO;
+using System.Net.NetworkInformation;
 using System.ServiceModel;
 using MimeMex.XmlWCFIO.Core;
 using MT.Common.AgentParams;
@@ -21,6 +22,19 @@ namespace CommonAgent.Tests
     public static class TestAgent
     {
         public const int RelayUdpPort = 3810, RelayTcpPort = 3811, TradeUdpPort = 3812;
+
+        /// <summary>Waits until each port is bound (UDP or TCP): the components bind theirs on threads of their own.</summary>
+        public static void WaitUntilBound(params int[] ports)
+        {
+            var properties = IPGlobalProperties.GetIPGlobalProperties();
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                // Mono counts TIME_WAIT sockets among the TCP listeners: only those in Listen state.
+                var bound = properties.GetActiveUdpListeners().Select(o => o.Port).Concat(properties.GetActiveTcpConnections()
+                    .Where(o => o.State == TcpState.Listen).Select(o => o.LocalEndPoint.Port)).ToList();
+                return ports.All(bound.Contains);
+            }, 10000), "ports not bound: " + string.Join(", ", ports));
+        }
 
         public static string NewDir()
         {

@@ -22,6 +22,7 @@ namespace CommonAgent.Tests
         {
             this.Host.Load();
             this.Host.Start();
+            TestAgent.WaitUntilBound(TestAgent.RelayUdpPort, TestAgent.RelayTcpPort, TestAgent.TradeUdpPort);
             this.Server = TestAgent.Connect(this.Callback);
         }
 
