@@ -297,6 +297,8 @@ namespace MimeMex.XmlWCFIO.WCFService
                     TaskType = task.TaskType
                 };
 
+                // The task may raise its first callback before OnExecute returns: its client is known before.
+                if (!this._lstTaskID.ContainsKey(data.TaskID)) this._lstTaskID.Add(data.TaskID, ClientID(callback));
                 if (this.OnExecute != null) this.OnExecute(data);
                 if (!this._lstTaskID.ContainsKey(data.TaskID)) this._lstTaskID.Add(data.TaskID, ClientID(callback));
             }
@@ -419,6 +421,8 @@ namespace MimeMex.XmlWCFIO.WCFService
                     TaskType = task.TaskType
                 };
 
+                // The task may raise its first callback before OnExecute returns: its client is known before.
+                if (!this._lstTaskID.ContainsKey(data.TaskID)) this._lstTaskID.Add(data.TaskID, ClientID(callback));
                 if (this.OnExecute != null) this.OnExecute(data);
                 if (!this._lstTaskID.ContainsKey(data.TaskID)) this._lstTaskID.Add(data.TaskID, ClientID(callback));
             }
