@@ -47,13 +47,16 @@ namespace MimeMex.XmlWCFIO.WCFService
         {
             try
             {
-                if (this._lstTaskID.ContainsKey(e.TaskID))
+                lock (this._lstLock)
                 {
-                    Int32 CallbackID = this._lstTaskID[e.TaskID];
-                    if (this._lstClient.ContainsKey(CallbackID))
+                    if (this._lstTaskID.ContainsKey(e.TaskID))
                     {
-                        TaskWaitingEvent method = new TaskWaitingEvent(this._lstClient[CallbackID].TaskWaiting);
-                        method.BeginInvoke(e, null, null);
+                        Int32 CallbackID = this._lstTaskID[e.TaskID];
+                        if (this._lstClient.ContainsKey(CallbackID))
+                        {
+                            TaskWaitingEvent method = new TaskWaitingEvent(this._lstClient[CallbackID].TaskWaiting);
+                            method.BeginInvoke(e, null, null);
+                        }
                     }
                 }
             }
@@ -69,13 +72,16 @@ namespace MimeMex.XmlWCFIO.WCFService
         {
             try
             {
-                if (this._lstTaskID.ContainsKey(e.TaskID))
+                lock (this._lstLock)
                 {
-                    Int32 CallbackID = this._lstTaskID[e.TaskID];
-                    if (this._lstClient.ContainsKey(CallbackID))
+                    if (this._lstTaskID.ContainsKey(e.TaskID))
                     {
-                        StartTaskEvent method = new StartTaskEvent(this._lstClient[CallbackID].StartTask);
-                        method.BeginInvoke(e, null, null);
+                        Int32 CallbackID = this._lstTaskID[e.TaskID];
+                        if (this._lstClient.ContainsKey(CallbackID))
+                        {
+                            StartTaskEvent method = new StartTaskEvent(this._lstClient[CallbackID].StartTask);
+                            method.BeginInvoke(e, null, null);
+                        }
                     }
                 }
             }
@@ -91,16 +97,19 @@ namespace MimeMex.XmlWCFIO.WCFService
         {
             try
             {
-                if (this._lstTaskID.ContainsKey(e.TaskID))
+                lock (this._lstLock)
                 {
-                    Int32 CallbackID = this._lstTaskID[e.TaskID];
-                    if (this._lstClient.ContainsKey(CallbackID))
+                    if (this._lstTaskID.ContainsKey(e.TaskID))
                     {
-                        CompleteTaskEvent method = new CompleteTaskEvent(this._lstClient[CallbackID].CompleteTask);
-                        method.BeginInvoke(e, null, null);
+                        Int32 CallbackID = this._lstTaskID[e.TaskID];
+                        if (this._lstClient.ContainsKey(CallbackID))
+                        {
+                            CompleteTaskEvent method = new CompleteTaskEvent(this._lstClient[CallbackID].CompleteTask);
+                            method.BeginInvoke(e, null, null);
+                        }
                     }
+                    this._lstTaskID.Remove(e.TaskID);
                 }
-                this._lstTaskID.Remove(e.TaskID);
             }
             catch (Exception ex)
             {
@@ -114,16 +123,19 @@ namespace MimeMex.XmlWCFIO.WCFService
         {
             try
             {
-                if (this._lstTaskID.ContainsKey(e.TaskID))
+                lock (this._lstLock)
                 {
-                    Int32 CallbackID = this._lstTaskID[e.TaskID];
-                    if (this._lstClient.ContainsKey(CallbackID))
+                    if (this._lstTaskID.ContainsKey(e.TaskID))
                     {
-                        ErrorTaskEvent method = new ErrorTaskEvent(this._lstClient[CallbackID].ErrorTask);
-                        method.BeginInvoke(e, null, null);
+                        Int32 CallbackID = this._lstTaskID[e.TaskID];
+                        if (this._lstClient.ContainsKey(CallbackID))
+                        {
+                            ErrorTaskEvent method = new ErrorTaskEvent(this._lstClient[CallbackID].ErrorTask);
+                            method.BeginInvoke(e, null, null);
+                        }
                     }
+                    this._lstTaskID.Remove(e.TaskID);
                 }
-                this._lstTaskID.Remove(e.TaskID);
             }
             catch (Exception ex)
             {
@@ -137,13 +149,16 @@ namespace MimeMex.XmlWCFIO.WCFService
         {
             try
             {
-                if (this._lstTaskID.ContainsKey(e.TaskID))
+                lock (this._lstLock)
                 {
-                    Int32 CallbackID = this._lstTaskID[e.TaskID];
-                    if (this._lstClient.ContainsKey(CallbackID))
+                    if (this._lstTaskID.ContainsKey(e.TaskID))
                     {
-                        ExecutingTaskEvent method = new ExecutingTaskEvent(this._lstClient[CallbackID].ExecutingTask);
-                        method.BeginInvoke(e, null, null);
+                        Int32 CallbackID = this._lstTaskID[e.TaskID];
+                        if (this._lstClient.ContainsKey(CallbackID))
+                        {
+                            ExecutingTaskEvent method = new ExecutingTaskEvent(this._lstClient[CallbackID].ExecutingTask);
+                            method.BeginInvoke(e, null, null);
+                        }
                     }
                 }
             }
@@ -153,7 +168,11 @@ namespace MimeMex.XmlWCFIO.WCFService
             }
         }
 
-        private ManualResetEvent _waitHandle;
+        // AutoResetEvent: WaitOne takes the handle and resets it in one step.
+        private AutoResetEvent _waitHandle;
+
+        // Guards _lstClient and _lstTaskID: the Broadcast methods run on the tasks' threads, the channel events on WCF's.
+        private readonly object _lstLock = new object();
 
         #endregion
 
@@ -161,7 +180,7 @@ namespace MimeMex.XmlWCFIO.WCFService
 
         public WCFServer()
         {
-            this._waitHandle = new ManualResetEvent(true);
+            this._waitHandle = new AutoResetEvent(true);
             this._lstClient = new Dictionary<Int32, WCFIOCallback>();
             this._lstTaskID = new Dictionary<String, Int32>();
         }
@@ -175,13 +194,13 @@ namespace MimeMex.XmlWCFIO.WCFService
         void Channel_Faulted(object sender, EventArgs e)
         {
             MTLogger.WriteLog("Connection Faulted = " + ClientID(sender), LogLevel.Debug);
-            this._lstClient.Remove(ClientID(sender));
+            lock (this._lstLock) this._lstClient.Remove(ClientID(sender));
         }
 
         void Channel_Closed(object sender, EventArgs e)
         {
             MTLogger.WriteLog("Connection Closed = " + ClientID(sender), LogLevel.Debug);
-            this._lstClient.Remove(ClientID(sender));
+            lock (this._lstLock) this._lstClient.Remove(ClientID(sender));
         }
 
         private InputParams GetInputParams(String strInput)
@@ -258,7 +277,7 @@ namespace MimeMex.XmlWCFIO.WCFService
 
                 if (!System.IO.File.Exists(input))
                 {
-                    this._lstTaskID.Add(taskID, ClientID(callback));
+                    lock (this._lstLock) this._lstTaskID.Add(taskID, ClientID(callback));
                     CommonAgentTaskParams outdata = new CommonAgentTaskParams
                     {
                         TaskID = taskID,
@@ -267,14 +286,14 @@ namespace MimeMex.XmlWCFIO.WCFService
                         TaskStatus = TaskStatusEnum.Error
                     };
                     this.BroadcastErrorTaskEvent(outdata);
-                    this._lstTaskID.Remove(taskID);
+                    lock (this._lstLock) this._lstTaskID.Remove(taskID);
                     return;
                 }
                 MT_TASK_ALL tasks = MTCommonDataInput.TaskInput(input);
 
                 if (tasks.Items.Length == 0)
                 {
-                    this._lstTaskID.Add(taskID, ClientID(callback));
+                    lock (this._lstLock) this._lstTaskID.Add(taskID, ClientID(callback));
                     CommonAgentTaskParams outdata = new CommonAgentTaskParams
                     {
                         TaskID = taskID,
@@ -283,7 +302,7 @@ namespace MimeMex.XmlWCFIO.WCFService
                         TaskStatus = TaskStatusEnum.Error
                     };
                     this.BroadcastErrorTaskEvent(outdata);
-                    this._lstTaskID.Remove(taskID);
+                    lock (this._lstLock) this._lstTaskID.Remove(taskID);
                     return;
                 }
                 MTStdTask task = tasks.Items[0];
@@ -298,9 +317,9 @@ namespace MimeMex.XmlWCFIO.WCFService
                 };
 
                 // The task may raise its first callback before OnExecute returns: its client is known before.
-                if (!this._lstTaskID.ContainsKey(data.TaskID)) this._lstTaskID.Add(data.TaskID, ClientID(callback));
+                lock (this._lstLock) if (!this._lstTaskID.ContainsKey(data.TaskID)) this._lstTaskID.Add(data.TaskID, ClientID(callback));
                 if (this.OnExecute != null) this.OnExecute(data);
-                if (!this._lstTaskID.ContainsKey(data.TaskID)) this._lstTaskID.Add(data.TaskID, ClientID(callback));
+                lock (this._lstLock) if (!this._lstTaskID.ContainsKey(data.TaskID)) this._lstTaskID.Add(data.TaskID, ClientID(callback));
             }
             catch (Exception ex)
             {
@@ -324,7 +343,7 @@ namespace MimeMex.XmlWCFIO.WCFService
 
                 if (inputData == null || inputData.Tasks == null || inputData.Scales == null)
                 {
-                    if (!this._lstTaskID.ContainsKey(taskID)) this._lstTaskID.Add(taskID, ClientID(callback));
+                    lock (this._lstLock) if (!this._lstTaskID.ContainsKey(taskID)) this._lstTaskID.Add(taskID, ClientID(callback));
                     CommonAgentTaskParams outcompletedata = new CommonAgentTaskParams
                     {
                         ErrorCode = ErrorCodeEnum.InputDataInvalidOrEmpty,
@@ -342,7 +361,7 @@ namespace MimeMex.XmlWCFIO.WCFService
                     catch (Exception inex)
                     {
                     }
-                    this._lstTaskID.Remove(taskID);
+                    lock (this._lstLock) this._lstTaskID.Remove(taskID);
                     return;
                 }
 
@@ -390,7 +409,7 @@ namespace MimeMex.XmlWCFIO.WCFService
                 }
                 catch (Exception ex)
                 {
-                    if (!this._lstTaskID.ContainsKey(taskID)) this._lstTaskID.Add(taskID, ClientID(callback));
+                    lock (this._lstLock) if (!this._lstTaskID.ContainsKey(taskID)) this._lstTaskID.Add(taskID, ClientID(callback));
                     CommonAgentTaskParams outcompletedata = new CommonAgentTaskParams
                     {
                         TaskID = taskID,
@@ -406,7 +425,7 @@ namespace MimeMex.XmlWCFIO.WCFService
                     catch (Exception inex)
                     {
                     }
-                    this._lstTaskID.Remove(taskID);
+                    lock (this._lstLock) this._lstTaskID.Remove(taskID);
                     return;
                 }
                
@@ -422,12 +441,13 @@ namespace MimeMex.XmlWCFIO.WCFService
                 };
 
                 // The task may raise its first callback before OnExecute returns: its client is known before.
-                if (!this._lstTaskID.ContainsKey(data.TaskID)) this._lstTaskID.Add(data.TaskID, ClientID(callback));
+                lock (this._lstLock) if (!this._lstTaskID.ContainsKey(data.TaskID)) this._lstTaskID.Add(data.TaskID, ClientID(callback));
                 if (this.OnExecute != null) this.OnExecute(data);
-                if (!this._lstTaskID.ContainsKey(data.TaskID)) this._lstTaskID.Add(data.TaskID, ClientID(callback));
+                lock (this._lstLock) if (!this._lstTaskID.ContainsKey(data.TaskID)) this._lstTaskID.Add(data.TaskID, ClientID(callback));
             }
             catch (Exception ex)
             {
+                if (this.OnError != null) this.OnError(ex);
             }
             finally
             {
@@ -453,12 +473,13 @@ namespace MimeMex.XmlWCFIO.WCFService
                 OperationContext.Current.Channel.Faulted += new EventHandler(Channel_Faulted);
                 WCFIOCallback cli = new WCFIOCallback(callback);
 
-                if (!_lstClient.ContainsKey(ClientID(callback))) _lstClient.Add(ClientID(callback), cli);
+                lock (this._lstLock) if (!_lstClient.ContainsKey(ClientID(callback))) _lstClient.Add(ClientID(callback), cli);
                 MTLogger.WriteLog("Connection Connected = " + ClientID(callback), LogLevel.Debug);
             }
             catch (Exception ex)
             {
-
+                // The client learns that it is not connected.
+                throw;
             }
             finally
             {

@@ -40,14 +40,17 @@ namespace MimeMex.XmlWCFIO.WCFService
         //当前任务
         private Dictionary<string, CommonAgentIOParams> _CurrentTasks = null;
 
-        //多线程访问当前任务
-        private ManualResetEvent _waitHandle = null;
+        //多线程访问当前任务 (AutoResetEvent: WaitOne takes the handle and resets it in one step)
+        private AutoResetEvent _waitHandle = null;
+
+        //ExecuteInStruct writes each task's IO cache under Data\<guid>: only such a folder is removed
+        private static readonly string _DataDir = Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Data");
         #endregion
 
         #region 构造函数
         public XmlWCFIO()
         {
-            this._waitHandle = new ManualResetEvent(true);
+            this._waitHandle = new AutoResetEvent(true);
 
             this._WCFServer = new WCFServer();
             this._WCFServer.OnError += new WCFServer.ErrorEvent(_WCFServer_OnError);
@@ -87,13 +90,24 @@ namespace MimeMex.XmlWCFIO.WCFService
 
         List<CommonAgentIOParams> _WCFServer_OnGetTasks()
         {
-            return _CurrentTasks.Values.ToList();
+            this._waitHandle.WaitOne();
+            try
+            {
+                return _CurrentTasks.Values.ToList();
+            }
+            finally
+            {
+                this._waitHandle.Set();
+            }
         }
 
         void _WCFServer_OnExecute(CommonAgentIOParams e)
         {
             try
             {
+                this._waitHandle.WaitOne();
+                this._waitHandle.Reset();
+
                 if (!this._CurrentTasks.ContainsKey(e.TaskID))
                 {
                     this._CurrentTasks.Add(e.TaskID, e);
@@ -116,6 +130,13 @@ namespace MimeMex.XmlWCFIO.WCFService
             }
             catch (Exception)
             {
+                //a task that did not start leaves the current tasks; WCFServer reports the error
+                this._CurrentTasks.Remove(e.TaskID);
+                throw;
+            }
+            finally
+            {
+                this._waitHandle.Set();
             }
         }
 
@@ -303,7 +324,7 @@ namespace MimeMex.XmlWCFIO.WCFService
                 {
                     //Remove IO Cache
                     DirectoryInfo di = new DirectoryInfo(Path.GetDirectoryName(this._CurrentTasks[e.TaskID].InputFilePath));
-                    Directory.Delete(di.Parent.FullName, true);
+                    if (di.Parent.Parent.FullName == _DataDir) Directory.Delete(di.Parent.FullName, true);
                 }
                 catch (Exception ex)
                 { }
@@ -321,6 +342,9 @@ namespace MimeMex.XmlWCFIO.WCFService
                 string outPath = Path.GetDirectoryName(this._CurrentTasks[e.TaskID].OutputFilePath) + "\\" + e.TaskResult.Tasks.Items[0].DataFile + "_result.xml";
                 if (!File.Exists(outPath))
                 {
+                    //Remove IO Cache
+                    DirectoryInfo di = new DirectoryInfo(Path.GetDirectoryName(this._CurrentTasks[e.TaskID].InputFilePath));
+                    if (di.Parent.Parent.FullName == _DataDir) Directory.Delete(di.Parent.FullName, true);
                     return;
                 }
 
@@ -366,6 +390,7 @@ namespace MimeMex.XmlWCFIO.WCFService
                             }
                             catch (Exception ex)
                             {
+                                MT.Framework.LogManager.MTLogger.WriteLog(ex.Message, ex, MT.Framework.LogManager.LogLevel.Error);
                             }
                         }
                     }
@@ -373,7 +398,7 @@ namespace MimeMex.XmlWCFIO.WCFService
 
                 //本次交互完成，删除本次交互产生的所有文件
                 DirectoryInfo dir = new DirectoryInfo(Path.GetDirectoryName(this._CurrentTasks[e.TaskID].InputFilePath));
-                Directory.Delete(dir.Parent.FullName, true);
+                if (dir.Parent.Parent.FullName == _DataDir) Directory.Delete(dir.Parent.FullName, true);
             }
             catch (Exception ex)
             {
