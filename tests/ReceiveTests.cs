@@ -149,5 +149,22 @@ namespace CommonAgent.Tests
             Assert.Equal(new[] { "R1", "D1" }, completed.Select(o => o.TaskID));
             Assert.Empty(this._receive.Stored("I15-2"));
         }
+
+        [Fact]
+        public void TwoReadCommandsOfOneKindForAScaleAreReadOnce()
+        {
+            var completed = new List<CommonAgentTaskParams>();
+            this._receive.Task.OnTaskComplete += (s, e) => completed.Add(e);
+            var dir = TestAgent.NewDir();
+            var task = TestAgent.WriteTask(dir, "R2", "RL00-1", null);
+            var second = new MTStdCommand { CommandID = "C2", CommandText = "MT_CMD_A046", Control = ControlTypeEnum.Load };
+            MTCommonDataOutput.CommandDataOutput(Path.Combine(dir, "RL00-1.xml"), new MT_CMD_ALL { Items = new[] { TestAgent.ReadCommand(), second } });
+
+            var read = Path.Combine(dir, "Out", "Task.xml");
+            this._receive.Task.Execute(new CommonAgentIOParams { TaskID = "R2", TaskType = 1, OutputFilePath = read, InputFilePath = task });
+
+            Assert.Equal(new[] { "R2" }, completed.Select(o => o.TaskID));
+            Assert.Equal("C1", MTCommonDataInput.ResultInput(Path.Combine(dir, "Out", "Scales_result.xml")).Items.Single().Result.Single().CommandID);
+        }
     }
 }

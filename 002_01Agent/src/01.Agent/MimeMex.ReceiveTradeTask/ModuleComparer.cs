@@ -15,7 +15,7 @@ namespace MimeMex.ReceiveTradeTask
             if (x.Metadata["ModuleType"] == null || y.Metadata["ModuleType"] == null)
                 return false;
             return (x.Metadata["ModuleID"].ToString() == y.Metadata["ModuleID"].ToString())
-                || (x.Metadata["ModuleType"].ToString() == y.Metadata["ModuleType"].ToString());
+                && (x.Metadata["ModuleType"].ToString() == y.Metadata["ModuleType"].ToString());
         }
 
         public int GetHashCode(Lazy<T, Dictionary<string, object>> obj)

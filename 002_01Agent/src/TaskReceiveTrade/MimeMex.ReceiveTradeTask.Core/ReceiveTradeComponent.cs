@@ -206,6 +206,9 @@ namespace MimeMex.ReceiveTradeTask
             this._logHead = "Receive Trade Component ";
             this.ConfigFile = file;
             this._scaleList = new Dictionary<int, ScaleInfo>();
+            //no Components folder: no modules, not null
+            this._dbModules = new Lazy<IDBComponent, Dictionary<string, object>>[0];
+            this._scaleModules = new Lazy<IScaleComponent, Dictionary<string, object>>[0];
         }
 
         /// <summary> 
@@ -629,14 +632,15 @@ namespace MimeMex.ReceiveTradeTask
                             return;
                         }
 
-                        if (!(this._scaleList.ContainsKey(scaleNo)))
+                        ScaleInfo scale;
+                        if (!(this._scaleList.TryGetValue(scaleNo, out scale)))
                         {
                             args.ErrorException = new ReceiveTradeException(_logHead + "Scale No Error, Scale No = " + scaleNo, ErrorCodeEnum.UdpCRCError);
                             this.RaiseEventDataError(args);
                             return;
                         }
 
-                        args.Scale = this._scaleList[scaleNo];
+                        args.Scale = scale;
 
                         //处理衡器原始数据
                         byte[] buff = new byte[recvCount - 17];
@@ -1044,8 +1048,9 @@ namespace MimeMex.ReceiveTradeTask
                 MTLogger.WriteLog(this._logHead + "Scale Count = " + this._scaleList.Count, LogLevel.Debug);
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MTLogger.WriteLog(this._logHead + "Scale List Error", ex, LogLevel.Error);
 
             }
         }

@@ -521,7 +521,8 @@ namespace MimeMex.ReceiveTradeTask
 
             if (Object.ReferenceEquals(x, null)) return 0;
 
-            return x.CommandID.GetHashCode();
+            // Equals joins commands by ID or by command text and kind: only a hash they all share agrees with it.
+            return 0;
         }
     }
 
