@@ -54,9 +54,10 @@ namespace CommonAgent.Tests
 
             var oldTotal = Parse(i15, "i15-old-subtotal");
             Assert.Equal(15.00m, oldTotal.Total.RealSum);
-            Assert.Equal(new[] { 10.00m, 5.00m }, oldTotal.NoCashDetails.Select(o => o.PayMoney));
-            Assert.Equal(new[] { "1", "3" }, oldTotal.NoCashDetails.Select(o => o.PayTypeNo));
-            Assert.Equal(2, oldTotal.NoCashDetails.Select(o => o.FlowNo).Distinct().Count());
+            Assert.Equal(0.02m, oldTotal.Total.TotalRoundSum);
+            Assert.Equal(new[] { 10.00m, 5.00m, 3.00m }, oldTotal.NoCashDetails.Select(o => o.PayMoney));
+            Assert.Equal(new[] { "1", "3", "5" }, oldTotal.NoCashDetails.Select(o => o.PayTypeNo));
+            Assert.Equal(3, oldTotal.NoCashDetails.Select(o => o.FlowNo).Distinct().Count());
 
             var newTotal = Parse(i15, "i15-new-subtotal");
             Assert.Equal(15.00m, newTotal.Total.TotalSum);
@@ -67,6 +68,22 @@ namespace CommonAgent.Tests
             Assert.Equal(15.00m, noCash.PayMoney);
             Assert.Equal(85.00m, noCash.RemainMoney);
             Assert.Equal("2", noCash.PayTypeNo);
+        }
+
+        [Fact]
+        public void AcknowledgementsCarryTheHeaderInTheLayoutFramesAreReadIn()
+        {
+            var head = new ScaleHeader { START = 2, PageNum = 1, Pagelength = 102, Cmdrsp = 1, Command = 0x46, DepartNo = 300, DeviceNo = 7 };
+            foreach (var scale in new IScaleComponent[] { new MimeMex.ReceiveTradeTask.RL00.ScaleRL00(), new MimeMex.ReceiveTradeTask.I15.ScaleI15(), new MimeMex.ReceiveTradeTask.CalteRia.ScaleCalteRia() })
+            {
+                byte[] reply;
+                ReceiveTradeException ex;
+                Assert.True(scale.GetSendData(head, new MT_CMD_A046 { FlowNo = 5 }, out reply, out ex));
+                Assert.Equal(0x46, BitConverter.ToUInt16(reply, 8));
+                Assert.Equal(300, BitConverter.ToUInt16(reply, 12));
+                Assert.Equal(7, reply[14]);
+                Assert.Equal(5u, BitConverter.ToUInt32(reply, 15));
+            }
         }
 
         [Fact]

@@ -62,6 +62,8 @@ namespace ScaleSim
                 {
                     Put(data, 18, 1000);                              // cash
                     Put(data, 26, 500);                               // bank card
+                    Put(data, 34, 300);                               // meal-card top-up
+                    Put(data, 66, (short)2);                          // rounding
                 }
                 Put(data, 62, 1500);                                  // total sum
             }

@@ -121,13 +121,13 @@ namespace MimeMex.ReceiveTradeTask.I15
                 }
 
                 senddata[0] = head.START;
-                BitConverter.GetBytes((short)21).CopyTo(senddata, 2);
-                BitConverter.GetBytes(head.PageNum).CopyTo(senddata, 4);
-                BitConverter.GetBytes(head.Pagelength).CopyTo(senddata, 6);
-                senddata[8] = head.Cmdrsp;
-                BitConverter.GetBytes(head.Command).CopyTo(senddata, 9);
-                BitConverter.GetBytes(head.Control).CopyTo(senddata, 11);
-                BitConverter.GetBytes(head.DepartNo).CopyTo(senddata, 13);
+                BitConverter.GetBytes((short)21).CopyTo(senddata, 1);
+                BitConverter.GetBytes(head.PageNum).CopyTo(senddata, 3);
+                BitConverter.GetBytes(head.Pagelength).CopyTo(senddata, 5);
+                senddata[7] = head.Cmdrsp;
+                BitConverter.GetBytes(head.Command).CopyTo(senddata, 8);
+                BitConverter.GetBytes(head.Control).CopyTo(senddata, 10);
+                BitConverter.GetBytes(head.DepartNo).CopyTo(senddata, 12);
                 senddata[14] = head.DeviceNo;
                 ushort crc = Common.CalcCRC16(senddata, 1, senddata.Length - 3);
                 byte[] byt = BitConverter.GetBytes(crc);
@@ -477,7 +477,7 @@ namespace MimeMex.ReceiveTradeTask.I15
                 data.Total.NoCashSum = BitConverter.ToInt32(bytData, 54) / power;
                 data.Total.CashSum = BitConverter.ToInt32(bytData, 58) / power;
                 data.Total.TotalSum = BitConverter.ToInt32(bytData, 62) / power;
-                data.Total.TotalRoundSum = BitConverter.ToInt32(bytData, 66) / power;
+                data.Total.TotalRoundSum = BitConverter.ToInt16(bytData, 66) / power;
                 data.Total.TradeTime = Common.GetDateTime(bytData[70], bytData[69], bytData[68],
                     bytData[71], bytData[72], bytData[73]);
                 data.Total.OperatorNo = BitConverter.ToUInt16(bytData, 74);
@@ -557,7 +557,7 @@ namespace MimeMex.ReceiveTradeTask.I15
                     dNoCash.PayMoney = BitConverter.ToInt32(bytData, 34) / power;
                     dNoCash.RemainMoney = BitConverter.ToInt32(bytData, 98) / power;
                     dNoCash.SeqNo = payIndex;
-                    dNoCash.PayTypeNo = "4";
+                    dNoCash.PayTypeNo = "5";
                     dt.Add(dNoCash);
                     #endregion
                 }

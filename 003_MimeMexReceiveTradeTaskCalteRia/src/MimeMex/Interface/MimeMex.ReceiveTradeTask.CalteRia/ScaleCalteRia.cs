@@ -60,13 +60,13 @@ namespace MimeMex.ReceiveTradeTask.CalteRia {
             senddata = new byte[22];
             try {
                 senddata[0] = head.START;
-                BitConverter.GetBytes((short)21).CopyTo(senddata, 2);
-                BitConverter.GetBytes(head.PageNum).CopyTo(senddata, 4);
-                BitConverter.GetBytes(head.Pagelength).CopyTo(senddata, 6);
-                senddata[8] = head.Cmdrsp;
-                BitConverter.GetBytes(head.Command).CopyTo(senddata, 9);
-                BitConverter.GetBytes(head.Control).CopyTo(senddata, 11);
-                BitConverter.GetBytes(head.DepartNo).CopyTo(senddata, 13);
+                BitConverter.GetBytes((short)21).CopyTo(senddata, 1);
+                BitConverter.GetBytes(head.PageNum).CopyTo(senddata, 3);
+                BitConverter.GetBytes(head.Pagelength).CopyTo(senddata, 5);
+                senddata[7] = head.Cmdrsp;
+                BitConverter.GetBytes(head.Command).CopyTo(senddata, 8);
+                BitConverter.GetBytes(head.Control).CopyTo(senddata, 10);
+                BitConverter.GetBytes(head.DepartNo).CopyTo(senddata, 12);
                 senddata[14] = head.DeviceNo;
                 BitConverter.GetBytes(data.FlowNo).CopyTo(senddata, 15);
                 senddata[19] = 6; // 功能选择

@@ -38,7 +38,7 @@ namespace MimeMex.ReceiveTradeTask.RL00
             }
             try
             {
-                if (len < 82)
+                if (len < 83)
                 {
                     exception = new ReceiveTradeException(ScaleType[0] + " Data Length Error = " + len.ToString(), ErrorCodeEnum.ERROR_PROCDATA);
                     return false;
@@ -60,13 +60,13 @@ namespace MimeMex.ReceiveTradeTask.RL00
             {
                 //头
                 senddata[0] = head.START;         //头开始	1
-                BitConverter.GetBytes((short)21).CopyTo(senddata, 2);  //数据长度	2
-                BitConverter.GetBytes(head.PageNum).CopyTo(senddata, 4);    //分包计数  2
-                BitConverter.GetBytes(head.Pagelength).CopyTo(senddata, 6);//数据长度	2
-                senddata[8] = head.Cmdrsp;    //命令/响应	1	CMD
-                BitConverter.GetBytes(head.Command).CopyTo(senddata, 9);    //命令编号	2
-                BitConverter.GetBytes(head.Control).CopyTo(senddata, 11);   //控制字	2
-                BitConverter.GetBytes(head.DepartNo).CopyTo(senddata, 13);  //收银机编号	2	秤编号
+                BitConverter.GetBytes((short)21).CopyTo(senddata, 1);  //数据长度	2
+                BitConverter.GetBytes(head.PageNum).CopyTo(senddata, 3);    //分包计数  2
+                BitConverter.GetBytes(head.Pagelength).CopyTo(senddata, 5);//数据长度	2
+                senddata[7] = head.Cmdrsp;    //命令/响应	1	CMD
+                BitConverter.GetBytes(head.Command).CopyTo(senddata, 8);    //命令编号	2
+                BitConverter.GetBytes(head.Control).CopyTo(senddata, 10);   //控制字	2
+                BitConverter.GetBytes(head.DepartNo).CopyTo(senddata, 12);  //收银机编号	2	秤编号
                 senddata[14] = head.DeviceNo;     //设备编号	1	时间功能开为：0；时间功能关为：1。
 
                 BitConverter.GetBytes(data.FlowNo).CopyTo(senddata, 15);
