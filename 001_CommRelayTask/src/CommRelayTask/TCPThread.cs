@@ -116,7 +116,8 @@ namespace MimeMex.CommRelayTask
                                 {
                                     MT_CMD_A050 scaleinfo = result as MT_CMD_A050;
 
-                                    if (!_udpThread.ScaleList.ContainsKey(scaleinfo.ScaleNo))
+                                    MT_CMD_A050 scale;
+                                    if (!_udpThread.ScaleList.TryGetValue(scaleinfo.ScaleNo, out scale))
                                     {
                                         _socket.Close();
 
@@ -125,7 +126,7 @@ namespace MimeMex.CommRelayTask
                                         Running = false;
                                         continue;
                                     }
-                                    _scale = _udpThread.ScaleList[scaleinfo.ScaleNo];
+                                    _scale = scale;
 
                                     MTLogger.WriteLog("TCP Thread Scale Info = " + _scale.ScaleNo + " " + _scale.ScaleIP.ToString() + ":" + _scale.ScalePort, LogLevel.INFO);
 
@@ -134,6 +135,7 @@ namespace MimeMex.CommRelayTask
                                         //连接称重点
                                         try
                                         {
+                                            if (this._scaleSocket != null) this._scaleSocket.Close();
                                             this._scaleSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                                             _scaleSocket.ReceiveTimeout = Timeout;
                                             _scaleSocket.SendTimeout = Timeout;

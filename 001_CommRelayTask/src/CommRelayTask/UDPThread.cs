@@ -25,7 +25,8 @@ namespace MimeMex.CommRelayTask
 
         private Socket _socket;
 
-        private ManualResetEvent _waitHandle;
+        // AutoResetEvent: WaitOne takes the handle and resets it in one step.
+        private AutoResetEvent _waitHandle;
 
         public Dictionary<int, MT_CMD_A050> ScaleList { get; private set; }
 
@@ -42,7 +43,7 @@ namespace MimeMex.CommRelayTask
             this._udpPoint = udpPoint;
             this._tcpPoint = tcpPoint;
             this.Running = false;
-            _waitHandle = new ManualResetEvent(true);
+            _waitHandle = new AutoResetEvent(true);
         }
 
         private void RaiseErrorEvent(Exception ex)
@@ -145,7 +146,17 @@ namespace MimeMex.CommRelayTask
             {
                 while (Running)
                 {
-                    recvLen = _socket.ReceiveFrom(recvBuff, ref conn);
+                    try
+                    {
+                        recvLen = _socket.ReceiveFrom(recvBuff, ref conn);
+                    }
+                    catch (SocketException ex)
+                    {
+                        // A scale that went offline answers a relayed frame with a reset: keep receiving.
+                        if (!Running || ex.SocketErrorCode != SocketError.ConnectionReset) throw;
+                        MTLogger.WriteLog(ex.Message, ex);
+                        continue;
+                    }
                     if (recvLen > 0)
                     {
                         MTLogger.WriteLog("UDP Reveive Data From " + conn.ToString(), LogLevel.DEBUG);

@@ -69,7 +69,8 @@ namespace MimeMex.CommRelayTask
         {
             this.Running = false;
 
-            if (this._workThread != null)
+            // From the loop's own error handler the listener must still be stopped: that thread is not aborted.
+            if (this._workThread != null && this._workThread != Thread.CurrentThread)
             {
                 this._workThread.Abort();
             }
