@@ -33,15 +33,21 @@ namespace MimeMex.ReceiveTradeTask.Interface
 
         public void Publish(T1 sender, T2 parameter)
         {
-            foreach (string key in this._dictHandler.Keys)
+            lock (this)
             {
-                this._dictHandler[key].BeginInvoke(sender, parameter, null, null);
+                foreach (string key in this._dictHandler.Keys)
+                {
+                    this._dictHandler[key].BeginInvoke(sender, parameter, null, null);
+                }
             }
         }
 
         public void Unsubscribe(string guid)
         {
-            this._dictHandler.Remove(guid);
+            lock (this)
+            {
+                this._dictHandler.Remove(guid);
+            }
         }
     }
 }
