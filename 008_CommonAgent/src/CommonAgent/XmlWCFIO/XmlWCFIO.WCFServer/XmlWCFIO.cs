@@ -191,7 +191,8 @@ namespace MimeMex.XmlWCFIO.WCFService
             catch (Exception ex)
             {
                 this.Running = false;
-                //启动失败
+                //启动失败: a host that failed to open is faulted, and Close would throw at Stop
+                if (this._ServiceHost != null) this._ServiceHost.Abort();
                 CommonAgentRunParams e = new CommonAgentRunParams()
                 {
                     EventTime = DateTime.Now,
