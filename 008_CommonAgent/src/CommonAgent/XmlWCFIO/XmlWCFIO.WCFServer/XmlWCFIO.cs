@@ -42,9 +42,6 @@ namespace MimeMex.XmlWCFIO.WCFService
 
         //多线程访问当前任务 (AutoResetEvent: WaitOne takes the handle and resets it in one step)
         private AutoResetEvent _waitHandle = null;
-
-        //ExecuteInStruct writes each task's IO cache under Data\<guid>: only such a folder is removed
-        private static readonly string _DataDir = Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Data");
         #endregion
 
         #region 构造函数
@@ -106,7 +103,6 @@ namespace MimeMex.XmlWCFIO.WCFService
             try
             {
                 this._waitHandle.WaitOne();
-                this._waitHandle.Reset();
 
                 if (!this._CurrentTasks.ContainsKey(e.TaskID))
                 {
@@ -324,8 +320,7 @@ namespace MimeMex.XmlWCFIO.WCFService
                 try
                 {
                     //Remove IO Cache
-                    DirectoryInfo di = new DirectoryInfo(Path.GetDirectoryName(this._CurrentTasks[e.TaskID].InputFilePath));
-                    if (di.Parent.Parent.FullName == _DataDir) Directory.Delete(di.Parent.FullName, true);
+                    RemoveIOCache(this._CurrentTasks[e.TaskID]);
                 }
                 catch (Exception ex)
                 { }
@@ -344,8 +339,7 @@ namespace MimeMex.XmlWCFIO.WCFService
                 if (!File.Exists(outPath))
                 {
                     //Remove IO Cache
-                    DirectoryInfo di = new DirectoryInfo(Path.GetDirectoryName(this._CurrentTasks[e.TaskID].InputFilePath));
-                    if (di.Parent.Parent.FullName == _DataDir) Directory.Delete(di.Parent.FullName, true);
+                    RemoveIOCache(this._CurrentTasks[e.TaskID]);
                     return;
                 }
 
@@ -398,13 +392,22 @@ namespace MimeMex.XmlWCFIO.WCFService
                 }
 
                 //本次交互完成，删除本次交互产生的所有文件
-                DirectoryInfo dir = new DirectoryInfo(Path.GetDirectoryName(this._CurrentTasks[e.TaskID].InputFilePath));
-                if (dir.Parent.Parent.FullName == _DataDir) Directory.Delete(dir.Parent.FullName, true);
+                RemoveIOCache(this._CurrentTasks[e.TaskID]);
             }
             catch (Exception ex)
             {
                 MT.Framework.LogManager.MTLogger.WriteLog(ex.Message, ex, MT.Framework.LogManager.LogLevel.Error);
             }
+        }
+
+        /// <summary>
+        /// Removes a task's IO cache: the Data\<guid> folder that ExecuteInStruct wrote its input under, and no other folder.
+        /// </summary>
+        private static void RemoveIOCache(CommonAgentIOParams task)
+        {
+            DirectoryInfo dir = new DirectoryInfo(Path.GetDirectoryName(task.InputFilePath));
+            if (dir.Parent.Parent.FullName == Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Data"))
+                Directory.Delete(dir.Parent.FullName, true);
         }
 
         protected override void CommonAgentStartTask(ICommonAgent sender, CommonAgentTaskParams e)
