@@ -71,7 +71,7 @@ namespace MimeMex.CommRelayTask
             byte[] recvBuff = new byte[2048];
 
             IPEndPoint remoteIP = new IPEndPoint(IPAddress.Any, 0);
-            EndPoint conn = (EndPoint)remoteIP;
+            EndPoint conn = remoteIP;
 
             int recvLen = 0;
 
@@ -225,7 +225,7 @@ namespace MimeMex.CommRelayTask
 
                     scaleinfo.ScaleIP = ((IPEndPoint)ip).Address.ToString();
                     scaleinfo.ScalePort = ((IPEndPoint)ip).Port;
-                    scaleinfo.ScaleNo = (int)BitConverter.ToUInt16(recvData, 1);
+                    scaleinfo.ScaleNo = BitConverter.ToUInt16(recvData, 1);
 
                     int sbType = BitConverter.ToUInt16(recvData, 3);
                     ScaleTypeEnum sbTypeEnum;

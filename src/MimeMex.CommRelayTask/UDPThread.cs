@@ -138,7 +138,7 @@ namespace MimeMex.CommRelayTask
             byte[] recvBuff = new byte[2048];
 
             IPEndPoint remoteIP = new IPEndPoint(IPAddress.Any, 0);
-            EndPoint conn = (EndPoint)remoteIP;
+            EndPoint conn = remoteIP;
 
             int recvLen = 0;
 
@@ -329,9 +329,9 @@ namespace MimeMex.CommRelayTask
                         scaleinfo.LastTime = DateTime.Now;
                         scaleinfo.ScaleIP = ((IPEndPoint)ip).Address.ToString();
                         scaleinfo.ScalePort = ((IPEndPoint)ip).Port;
-                        scaleinfo.ScaleNo = (int)BitConverter.ToInt16(recvData, 2);
-                        scaleinfo.MappingPort = (int)BitConverter.ToInt16(recvData, 4);
-                        scaleinfo.SystemID = (int)BitConverter.ToInt16(recvData, 6);
+                        scaleinfo.ScaleNo = BitConverter.ToInt16(recvData, 2);
+                        scaleinfo.MappingPort = BitConverter.ToInt16(recvData, 4);
+                        scaleinfo.SystemID = BitConverter.ToInt16(recvData, 6);
                         scaleinfo.NetworkType = 0;
                         scaleinfo.ServerIP = _tcpPoint.Address.ToString();
                         scaleinfo.ServerPort = _tcpPoint.Port;
@@ -358,7 +358,7 @@ namespace MimeMex.CommRelayTask
                     scaleinfo.LastTime = DateTime.Now;
                     scaleinfo.ScaleIP = ((IPEndPoint)ip).Address.ToString();
                     scaleinfo.ScalePort = ((IPEndPoint)ip).Port;
-                    scaleinfo.ScaleNo = (int)BitConverter.ToUInt16(recvData, 15);
+                    scaleinfo.ScaleNo = BitConverter.ToUInt16(recvData, 15);
 
                     int sbType = BitConverter.ToUInt16(recvData, 17);
                     ScaleTypeEnum sbTypeEnum;
@@ -371,10 +371,10 @@ namespace MimeMex.CommRelayTask
                         scaleinfo.ScaleType = ScaleTypeEnum.OTHER;
                     }
 
-                    scaleinfo.MappingPort = (int)BitConverter.ToUInt16(recvData, 19);
+                    scaleinfo.MappingPort = BitConverter.ToUInt16(recvData, 19);
                     scaleinfo.MacAddress = recvData[21].ToString("X2") + recvData[22].ToString("X2") + recvData[23].ToString("X2") + recvData[24].ToString("X2") + recvData[25].ToString("X2") + recvData[26].ToString("X2");
                     scaleinfo.SystemID = BitConverter.ToInt32(recvData, 27);
-                    scaleinfo.NetworkType = (int)recvData[31];
+                    scaleinfo.NetworkType = recvData[31];
                     scaleinfo.ServerIP = _tcpPoint.Address.ToString();
                     scaleinfo.ServerPort = _tcpPoint.Port;
                     scaleinfo.OtherInfo = "";
@@ -385,7 +385,7 @@ namespace MimeMex.CommRelayTask
                         extInfo.SellerID = Encoding.Default.GetString(recvData, 32, 13).Trim('\0');
 
                         string json = "";
-                        MTStdDataExchange.DataOutput.MTStdDataOutputJson.DataOutputTo(extInfo, ref json);
+                        MTStdDataOutputJson.DataOutputTo(extInfo, ref json);
                         scaleinfo.OtherInfo = json;
                     }
 
