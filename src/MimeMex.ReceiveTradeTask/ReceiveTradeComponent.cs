@@ -674,7 +674,7 @@ namespace MimeMex.ReceiveTradeTask
                         MT_CMD_A046 data;
                         ReceiveTradeException ex;
 
-                        if (!(module.Value.ProcessData(head, buff, buff.Length, (MTStdScaleInfo)(args.Scale as ScaleInfo), args.ScalePoint, out data, out ex)))
+                        if (!(module.Value.ProcessData(head, buff, buff.Length, args.Scale, args.ScalePoint, out data, out ex)))
                         {
                             args.ErrorException = ex;
                             this.RaiseEventDataError(args);
@@ -914,9 +914,9 @@ namespace MimeMex.ReceiveTradeTask
 
                 if (tmptype != 0)  //Cmd_A047
                 {
-                    int protocol = -(tmptype & 0xf000);
+                    int protocol = tmptype & 0xf000;
 
-                    if (protocol == -0xb000)  //数据交换协议0xb000
+                    if (protocol == 0xb000)  //数据交换协议0xb000
                     {
                         scaletype = (tmptype & 0x0ff0) >> 4; //表类型                   
                     }
@@ -1012,9 +1012,9 @@ namespace MimeMex.ReceiveTradeTask
 
                 catalogs.Add(new AssemblyCatalog(typeof(EventAggregator).Assembly));
                 AggregateCatalog catalog = new AggregateCatalog(catalogs.ToArray());
-                CompositionContainer _container = new CompositionContainer(catalog);
-                _container.ComposeExportedValue<IEventAggregator>(new EventAggregator());
-                _container.SatisfyImportsOnce(this);
+                CompositionContainer container = new CompositionContainer(catalog);
+                container.ComposeExportedValue<IEventAggregator>(new EventAggregator());
+                container.SatisfyImportsOnce(this);
             }
         }
 
@@ -1060,14 +1060,11 @@ namespace MimeMex.ReceiveTradeTask
         {
             while (this.Running)
             {
-                while (this.Running)
-                {
-                    Thread.Sleep(60000);
+                Thread.Sleep(60000);
 
-                    if (this.Running)
-                    {
-                        this.LoadScaleList();
-                    }
+                if (this.Running)
+                {
+                    this.LoadScaleList();
                 }
             }
         }
@@ -1075,11 +1072,9 @@ namespace MimeMex.ReceiveTradeTask
 
         public void OnImportsSatisfied()
         {
-            this._dbModules = (from m in this._dbModules
-                               select m).Distinct(new ModuleComparer<IDBComponent>()).ToArray();
+            this._dbModules = this._dbModules.Distinct(new ModuleComparer<IDBComponent>()).ToArray();
 
-            this._scaleModules = (from m in this._scaleModules
-                                  select m).Distinct(new ModuleComparer<IScaleComponent>()).ToArray();
+            this._scaleModules = this._scaleModules.Distinct(new ModuleComparer<IScaleComponent>()).ToArray();
 
             this._dbModules = this._dbModules.Where(o => o.Metadata["ModuleType"] != null && o.Metadata["ModuleID"] != null).ToArray();
             this._scaleModules = this._scaleModules.Where(o => o.Metadata["ModuleType"] != null && o.Metadata["ModuleID"] != null).ToArray();

@@ -201,16 +201,16 @@ namespace MimeMex.ReceiveTradeTask
 
                 if (File.Exists(IOParams.InputFilePath) == false)
                 {
-                    var mcce = string.Concat(ErrorCodeEnum.ErrorInputFile," <", IOParams.InputFilePath, "> ");
+                    var message = string.Concat(ErrorCodeEnum.ErrorInputFile," <", IOParams.InputFilePath, "> ");
                     returnParams = new CommonAgentTaskParams()
                     {
                         TaskID = IOParams.TaskID,
                         TaskType = IOParams.TaskType,
                         ErrorCode = ErrorCodeEnum.ErrorInputFile,
-                        ErrorMessage = mcce,
+                        ErrorMessage = message,
                         TaskStatus = TaskStatusEnum.TaskExecuteFailed
                     };
-                    RaiseEventTaskError(returnParams, new MimeMexException(mcce, ErrorCodeEnum.ErrorInputFile));
+                    RaiseEventTaskError(returnParams, new MimeMexException(message, ErrorCodeEnum.ErrorInputFile));
                     RunningTask = false;
                     return;
                 }
@@ -219,16 +219,16 @@ namespace MimeMex.ReceiveTradeTask
 
                 if (mt_task_all == null || mt_task_all.Items == null || mt_task_all.Items.Length == 0)
                 {
-                    var mcce = string.Concat(ErrorCodeEnum.ErrorInputFile," <", IOParams.InputFilePath, "> ");
+                    var message = string.Concat(ErrorCodeEnum.ErrorInputFile," <", IOParams.InputFilePath, "> ");
                     returnParams = new CommonAgentTaskParams()
                     {
                         TaskID = IOParams.TaskID,
                         TaskType = IOParams.TaskType,
                         ErrorCode = ErrorCodeEnum.ErrorInputFile,
-                        ErrorMessage = mcce,
+                        ErrorMessage = message,
                         TaskStatus = TaskStatusEnum.TaskExecuteFailed
                     };
-                    RaiseEventTaskError(returnParams, new MimeMexException(mcce, ErrorCodeEnum.ErrorInputFile));
+                    RaiseEventTaskError(returnParams, new MimeMexException(message, ErrorCodeEnum.ErrorInputFile));
                     RunningTask = false;
                     return;
 
@@ -245,16 +245,16 @@ namespace MimeMex.ReceiveTradeTask
 
                 if (File.Exists(inDir + "\\" + mt_task_all.Items[0].DataFile + ".xml") == false)
                 {
-                    var mcce = string.Concat(ErrorCodeEnum.ErrorInputFile," <", mt_task_all.Items[0].DataFile, "> ");
+                    var message = string.Concat(ErrorCodeEnum.ErrorInputFile," <", mt_task_all.Items[0].DataFile, "> ");
                     returnParams = new CommonAgentTaskParams()
                     {
                         TaskID = IOParams.TaskID,
                         TaskType = IOParams.TaskType,
                         ErrorCode = ErrorCodeEnum.ErrorInputFile,
-                        ErrorMessage = mcce,
+                        ErrorMessage = message,
                         TaskStatus = TaskStatusEnum.TaskExecuteFailed
                     };
-                    RaiseEventTaskError(returnParams, new MimeMexException(mcce, ErrorCodeEnum.ErrorInputFile));
+                    RaiseEventTaskError(returnParams, new MimeMexException(message, ErrorCodeEnum.ErrorInputFile));
                     RunningTask = false;
                     return;
                 }
@@ -268,16 +268,16 @@ namespace MimeMex.ReceiveTradeTask
 
                 if (lstScale == null || lstScale.Items == null || lstScale.Items.Length == 0)
                 {
-                    var mcce = string.Concat(ErrorCodeEnum.ErrorInputFile," <", mt_task_all.Items[0].DataFile, "> ");
+                    var message = string.Concat(ErrorCodeEnum.ErrorInputFile," <", mt_task_all.Items[0].DataFile, "> ");
                     returnParams = new CommonAgentTaskParams()
                     {
                         TaskID = IOParams.TaskID,
                         TaskType = IOParams.TaskType,
                         ErrorCode = ErrorCodeEnum.ErrorInputFile,
-                        ErrorMessage = mcce,
+                        ErrorMessage = message,
                         TaskStatus = TaskStatusEnum.TaskExecuteFailed
                     };
-                    RaiseEventTaskError(returnParams, new MimeMexException(mcce, ErrorCodeEnum.ErrorInputFile));
+                    RaiseEventTaskError(returnParams, new MimeMexException(message, ErrorCodeEnum.ErrorInputFile));
                     RunningTask = false;
                     return;
                 }
@@ -411,7 +411,7 @@ namespace MimeMex.ReceiveTradeTask
                                 break;
                         }
                     }
-                    _lstResult[scale.DeviceID].Result = dict.Values.ToArray().ToArray();
+                    _lstResult[scale.DeviceID].Result = dict.Values.ToArray();
                 }
 
                 if (dictDelCommands.Count > 0)
