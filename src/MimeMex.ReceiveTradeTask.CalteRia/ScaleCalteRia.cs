@@ -28,8 +28,8 @@ namespace MimeMex.ReceiveTradeTask.CalteRia {
                 exception = new ReceiveTradeException(this.ScaleType[0] + " Scale Null Error", ErrorCodeEnum.Exception);
                 return false;
             }
-            ScaleInfo oldScale = scale as ScaleInfo;
-            if (oldScale == null) {
+            ScaleInfo scaleInfo = scale as ScaleInfo;
+            if (scaleInfo == null) {
                 exception = new ReceiveTradeException(this.ScaleType[0] + " Scale Null Error", ErrorCodeEnum.Exception);
                 return false;
             }
@@ -40,10 +40,10 @@ namespace MimeMex.ReceiveTradeTask.CalteRia {
                     return false;
                 }
                 if (bytData[83] == 0) {
-                    return this.ProcessFlowData(bytData, len, oldScale, scalePoint, out data, out exception);
+                    return this.ProcessFlowData(bytData, len, scaleInfo, scalePoint, out data, out exception);
                 }
                 else if (bytData[83] == 1) {
-                    return this.ProcessSubTotalData(bytData, len, oldScale, scalePoint, out data, out exception);
+                    return this.ProcessSubTotalData(bytData, len, scaleInfo, scalePoint, out data, out exception);
                 }
                 else {
                     return false;
@@ -110,7 +110,7 @@ namespace MimeMex.ReceiveTradeTask.CalteRia {
                 detail.Payment = 0;
                 detail.SubShopNo = BitConverter.ToInt32(bytData, 84).ToString();
                 detail.GrossWeight = (Decimal)(BitConverter.ToInt32(bytData, 88) / Math.Pow(10, scale.DecimalDigits));
-                detail.NumberBak1 = (Decimal)bytData[92];
+                detail.NumberBak1 = bytData[92];
                 detail.FlowNo = ReceiveTradeCommon.GenerateSequenceNumber(detail.ScaleNo, detail.TradeTime, detail.TicketNo, detail.SubNo,
                             0, detail.Payment);
                 data.Details = new TradeDetail[] { detail };

@@ -70,7 +70,7 @@ namespace MimeMex.ReceiveTradeTask.RL00
                 senddata[14] = head.DeviceNo;     //设备编号	1	时间功能开为：0；时间功能关为：1。
 
                 BitConverter.GetBytes(data.FlowNo).CopyTo(senddata, 15);
-                senddata[19] = (byte)(6);
+                senddata[19] = 6;
                 //数据CRC
                 var pCRC = Common.CalcCRC16(senddata, 1, senddata.Length - 3);
                 var bCRC = BitConverter.GetBytes(pCRC);
@@ -113,16 +113,16 @@ namespace MimeMex.ReceiveTradeTask.RL00
                     PluName = Encoding.Default.GetString(bytData, 21, 28).Trim('\0'),
                     OldPrice = (decimal)(BitConverter.ToInt32(bytData, 50) / Math.Pow(10, scale.DecimalDigits)),
                     UnitPrice = (decimal)(BitConverter.ToInt32(bytData, 54) / Math.Pow(10, scale.DecimalDigits)),
-                    Weight = (decimal)BitConverter.ToInt32(bytData, 58),
+                    Weight = BitConverter.ToInt32(bytData, 58),
                     TotalPrice = (decimal)(BitConverter.ToInt32(bytData, 62) / Math.Pow(10, scale.DecimalDigits)),
-                    Quantity = (int)BitConverter.ToInt16(bytData, 66),//不为0就是数量
+                    Quantity = BitConverter.ToInt16(bytData, 66),//不为0就是数量
                     TradeTime = Common.GetDateTime(bytData[70], bytData[69], bytData[68], bytData[71], bytData[72], bytData[73]),
-                    OperatorNo = (int)BitConverter.ToUInt16(bytData, 74),
-                    ScaleNo = (int)BitConverter.ToUInt16(bytData, 76),
-                    SellType = (int)BitConverter.ToUInt16(bytData, 78),
-                    PluType = (int)bytData[80],
-                    PaperType = (int)bytData[81],
-                    StoreType = (int)bytData[82],
+                    OperatorNo = BitConverter.ToUInt16(bytData, 74),
+                    ScaleNo = BitConverter.ToUInt16(bytData, 76),
+                    SellType = BitConverter.ToUInt16(bytData, 78),
+                    PluType = bytData[80],
+                    PaperType = bytData[81],
+                    StoreType = bytData[82],
                     Payment = 0
                 };
                 if (bytData.Length >= 102)
