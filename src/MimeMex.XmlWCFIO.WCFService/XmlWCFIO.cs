@@ -376,10 +376,8 @@ namespace MimeMex.XmlWCFIO.WCFService
 
                                 mi = mi.MakeGenericMethod(new Type[] { obj.GetType() });
 
-                                object result1 = mi.Invoke(null, new object[] { dataPath });
-
-                                dynamic obj1 = result1;
-                                data.Items = obj1.Items;
+                                dynamic result1 = mi.Invoke(null, new object[] { dataPath });
+                                data.Items = result1.Items;
 
                                 e.TaskResult.Data.Add(commandResult.CommandID, data);
                             }

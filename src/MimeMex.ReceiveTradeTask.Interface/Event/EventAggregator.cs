@@ -21,8 +21,7 @@ namespace MimeMex.ReceiveTradeTask.Interface
         {
             if (this._lstEvent.OfType<T>().FirstOrDefault() == null)
             {
-                var tmp = System.Activator.CreateInstance<T>();
-                this._lstEvent.Add(tmp as IBaseEvent);
+                this._lstEvent.Add(System.Activator.CreateInstance<T>() as IBaseEvent);
             }
             return this._lstEvent.OfType<T>().FirstOrDefault();
         }
