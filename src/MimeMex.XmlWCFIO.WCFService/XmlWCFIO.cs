@@ -312,7 +312,7 @@ namespace MimeMex.XmlWCFIO.WCFService
 
         private void GetResult(ref CommonAgentTaskParams e)
         {
-            if (this._CurrentTasks[e.TaskID].IOType != 1)
+            if (this._CurrentTasks[e.TaskID].IOType != IOTypeEnum.InputFileByte_OutputFileByte)
                 return;
 
             if (!File.Exists(this._CurrentTasks[e.TaskID].OutputFilePath))
